@@ -1,0 +1,17 @@
+// Stand-in for the maker's channel library, which no registry serves: it opens a WCF channel of
+// contract T to the application server at net.tcp://valueA:valueB/<contract name>.
+using System.ServiceModel;
+
+namespace KactusDiscovery
+{
+    public class ServiceWrapper<T>
+    {
+        public ServiceWrapper(string valueA, string valueB)
+        {
+            Channel = new ChannelFactory<T>(new NetTcpBinding(SecurityMode.None),
+                new EndpointAddress("net.tcp://" + valueA + ":" + valueB + "/" + typeof(T).Name)).CreateChannel();
+        }
+
+        public T Channel { get; }
+    }
+}
