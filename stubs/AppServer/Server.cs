@@ -12,6 +12,7 @@ using System.Runtime.Serialization;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Description;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Xml;
 using KGnPatagBD.ServiceReference;
@@ -43,7 +44,7 @@ namespace AppServer
                 while (true)
                 {
                     var client = await listener.AcceptTcpClientAsync();
-                    _ = Task.Run(() => Serve(client));
+                    new Thread(() => Serve(client)) { IsBackground = true }.Start();
                 }
             });
         }
