@@ -21,7 +21,7 @@ namespace KGnPatagBD
     {
         #region Variables
         /// <summary>
-        /// Replaced, never closed, each time Set_Appserver runs, including during reconnection from
+        /// Aborted and replaced each time Set_Appserver runs, including during reconnection from
         /// InicializaServer.
         /// </summary>
         private ServiceReference.IKGnPatagWCF com;
@@ -45,9 +45,9 @@ namespace KGnPatagBD
 
         #region Operaciones de la Interface IAppServer
         /// <summary>
-        /// Retries once after reconnecting on both CommunicationException and TimeoutException. A
-        /// null result becomes DBNull.Value so the COM caller receives a variant null rather than
-        /// an empty reference.
+        /// Retries once after reconnecting on a CommunicationException. A timeout is reported, not
+        /// retried, since the server may already have applied the delta. A null result becomes
+        /// DBNull.Value so the COM caller receives a variant null rather than an empty reference.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -86,19 +86,9 @@ namespace KGnPatagBD
                     return apply;
                 }
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-
-                object apply = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (apply == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return apply;
-                }
+                throw new COMException(ex.GetType().FullName + Message);
             }
             catch (Exception ex)
             {
@@ -533,8 +523,8 @@ namespace KGnPatagBD
             }
         }
         /// <summary>
-        /// Retries once after reconnecting on a lost connection or a timeout. This means the SQL
-        /// can run twice if the first attempt reached the server.
+        /// Retries once after reconnecting on a lost connection, so the SQL runs twice if the
+        /// connection dropped after it reached the server. A timeout is reported, not retried.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -560,15 +550,9 @@ namespace KGnPatagBD
                 pDataOUT = arrData_OUT;
                 return retorno;
             }
-            catch (TimeoutException)
+            catch (TimeoutException ex)
             {
-                InicializaServer();
-
-                object[] pDataIN2 = (object[])pDataIN;
-                object[] arrData_OUT;
-                int retorno = com.EjecutarSQL(pDataIN2, out arrData_OUT, out pStError);
-                pDataOUT = arrData_OUT;
-                return retorno;
+                throw new COMException(ex.GetType().FullName + "  " + Message);
             }
             catch (Exception ex)
             {
@@ -603,6 +587,8 @@ namespace KGnPatagBD
         {
             g_valueA = valueA;
             g_valueB = valueB;
+            if (com != null)
+                ((IClientChannel)com).Abort();
             com = new ServiceWrapper<ServiceReference.IKGnPatagWCF>(valueA, valueB).Channel;
         }
 
@@ -611,7 +597,7 @@ namespace KGnPatagBD
 
         /// <summary>
         /// A faulted channel must be aborted, because Close on a faulted channel throws. Any other
-        /// state is closed normally.
+        /// state is closed normally, and aborted if Close fails on a lost connection.
         /// </summary>
         public void Dispose()
         {
@@ -624,7 +610,14 @@ namespace KGnPatagBD
                 }
                 else
                 {
-                    channel.Close();
+                    try
+                    {
+                        channel.Close();
+                    }
+                    catch (CommunicationException)
+                    {
+                        channel.Abort();
+                    }
                 }
             }
         }

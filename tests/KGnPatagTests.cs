@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Runtime.InteropServices;
+using System.ServiceModel;
 using System.Threading;
 using AppServer;
 using Xunit;
@@ -165,16 +167,46 @@ namespace KGnPatagBD.Tests
             Assert.Equal("Usuario y clave son obligatorios", Assert.Throws<COMException>(() => refused.AS_GetProviderNames()).Message);
         }
 
+        /// <summary>A server log that holds up each call given the value "slow" for two seconds before the server runs it.</summary>
+        class SlowLog : StringWriter
+        {
+            public override void WriteLine(string value)
+            {
+                if (value.Contains("\"slow\""))
+                    Thread.Sleep(2000);
+                base.WriteLine(value);
+            }
+        }
+
+        [Fact]
+        public void WritesThatTimeOutAreReportedAndNotRepeated()
+        {
+            using var server = new Server(0, 600, new SlowLog());
+            var updates = Connect(server, "ana", "clave");
+            var sql = Connect(server, "ana", "clave");
+            foreach (var patag in new[] { updates, sql })
+                ((IContextChannel)typeof(KGnPatag).GetField("com", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(patag)).OperationTimeout = TimeSpan.FromSeconds(1);
+            object owner = null;
+
+            Assert.Equal("System.TimeoutExceptionEl tiempo de inactividad ha sido superado, por favor ingrese nuevamente",
+                Assert.Throws<COMException>(() => updates.AS_ApplyUpdates("clientes", new object[] { "slow" }, 0, out _, ref owner)).Message);
+            Assert.StartsWith("System.TimeoutException  ", Assert.Throws<COMException>(() => sql.EjecutarSQL(new object[] { "slow" }, out _, out _)).Message);
+        }
+
         [Fact]
         public void DisposeClosesTheSession()
         {
-            using var server = new Server(0, 600, log);
+            using var server = new Server(0, 1, log);
             var patag = Connect(server, "ana", "clave");
 
             patag.Dispose();
 
             Assert.Throws<COMException>(() => patag.BuscarFechaServidor());
             Assert.Contains("[ana/] session ended", log.ToString());
+            var lost = Connect(server, "ana", "clave");
+            Thread.Sleep(1500);
+            Assert.Throws<COMException>(() => lost.BuscarFechaServidor());
+            lost.Dispose();
         }
     }
 }
