@@ -33,8 +33,8 @@ namespace KGnPatagBD
         private object g_data_out;
         private String g_Txterror;
 
-        private string g_valueA;
-        private string g_valueB;
+        private string g_host;
+        private string g_port;
 
         /// <summary>
         /// Appended to the exception type name when a timeout or lost connection is reported
@@ -570,7 +570,7 @@ namespace KGnPatagBD
         /// </summary>
         private void InicializaServer()
         {
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_host, g_port);
 
             if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1)
             {
@@ -583,13 +583,13 @@ namespace KGnPatagBD
         /// The two values are stored so InicializaServer can recreate the channel with the same
         /// settings.
         /// </summary>
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string host, string port)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_host = host;
+            g_port = port;
             if (com != null)
                 ((IClientChannel)com).Abort();
-            com = new ServiceWrapper<ServiceReference.IKGnPatagWCF>(valueA, valueB).Channel;
+            com = new ServiceWrapper<ServiceReference.IKGnPatagWCF>(host, port).Channel;
         }
 
         private void OnChannelFaulted(object sender, EventArgs e)
