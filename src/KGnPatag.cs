@@ -120,15 +120,15 @@ namespace KGnPatagBD
                 arrPar = new Object[1];
                 arrPar[0] = Params;
             }
-            object duho;
+            object records;
             try
             {
-                duho = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrPar, 
+                records = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrPar, 
                     ref OwnerData);
                 // Params is cleared on return, so any values the service wrote back into arrPar
                 // are not passed back to the caller.
                 Params = "";
-                return duho;
+                return records;
             }
             catch (FaultException ex)
             {
@@ -138,19 +138,19 @@ namespace KGnPatagBD
             {
                 InicializaServer();
 
-                duho = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrPar,
+                records = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrPar,
                     ref OwnerData);
                 Params = "";
-                return duho;
+                return records;
             }
             catch (TimeoutException)
             {
                 InicializaServer();
 
-                duho = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrPar,
+                records = com.AS_GetRecords(ProviderName, Count, out RecsOut, Options, CommandText, ref arrPar,
                     ref OwnerData);
                 Params = "";
-                return duho;
+                return records;
             }
             catch (Exception ex)
             {  
@@ -255,8 +255,7 @@ namespace KGnPatagBD
         {
             try
             {
-                object duho = this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return duho;
+                return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (FaultException ex)
             {
@@ -266,8 +265,7 @@ namespace KGnPatagBD
             {
                 InicializaServer();
 
-                object duho = this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
-                return duho;
+                return this.com.AS_RowRequest(ProviderName, Row, RequestType, ref OwnerData);
             }
             catch (TimeoutException ex)
             {
@@ -320,9 +318,8 @@ namespace KGnPatagBD
             {
                 g_data_in = p_data_in;
 
-                object[] pDataIN = ((object[])p_data_in);
                 object[] arrData_OUT;
-                int retorno = com.ProgramLogin(pDataIN, out arrData_OUT, out p_txtError);
+                int retorno = com.ProgramLogin((object[])p_data_in, out arrData_OUT, out p_txtError);
                 p_data_out = arrData_OUT;
                 return retorno;
             }
@@ -444,9 +441,8 @@ namespace KGnPatagBD
         {
             try
             {
-                object[] pDataIN = ((object[])pArrPrograma);
                 object[] arrData_OUT;
-                com.BuscarPathProgramaArreglo(pDataIN, pStParams, pStTipUsua, pStCodUsua, out arrData_OUT);
+                com.BuscarPathProgramaArreglo((object[])pArrPrograma, pStParams, pStTipUsua, pStCodUsua, out arrData_OUT);
                 pDataOUT = arrData_OUT;
             }
             catch (FaultException ex)
@@ -472,9 +468,7 @@ namespace KGnPatagBD
         {     
             try
             {
-                object[] arrDataIN = ((object[])pDataIN);
-                int retorno = com.GenerarRMT(arrDataIN);
-                return retorno;
+                return com.GenerarRMT((object[])pDataIN);
 
             }
             catch (FaultException ex)
@@ -500,8 +494,7 @@ namespace KGnPatagBD
         {
             try
             {
-                object[] pDataIN2 = (object[])pDataIN;
-                com.AsignaEmpresa(pDataIN2);
+                com.AsignaEmpresa((object[])pDataIN);
  
             }
             catch (FaultException ex)
@@ -530,9 +523,8 @@ namespace KGnPatagBD
         {
             try
             {
-                object[] pDataIN2 = (object[])pDataIN;
                 object[] arrData_OUT;
-                int retorno = com.EjecutarSQL(pDataIN2, out arrData_OUT, out pStError);
+                int retorno = com.EjecutarSQL((object[])pDataIN, out arrData_OUT, out pStError);
                 pDataOUT = arrData_OUT;
                 return retorno;
             }
@@ -544,9 +536,8 @@ namespace KGnPatagBD
             {
                 InicializaServer();
                 
-                object[] pDataIN2 = (object[])pDataIN;
                 object[] arrData_OUT;
-                int retorno = com.EjecutarSQL(pDataIN2, out arrData_OUT, out pStError);
+                int retorno = com.EjecutarSQL((object[])pDataIN, out arrData_OUT, out pStError);
                 pDataOUT = arrData_OUT;
                 return retorno;
             }
